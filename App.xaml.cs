@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace NorsaVio
+{
+    public partial class App : Application
+    {
+    }
+}
