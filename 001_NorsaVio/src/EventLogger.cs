@@ -18,13 +18,10 @@ namespace NorsaVio
         {
             try
             {
-                string dir = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "NorsaVio");
-
                 lock (Sync)
                 {
-                    Directory.CreateDirectory(dir);
-                    File.AppendAllText(Path.Combine(dir, "log.txt"),
+                    Directory.CreateDirectory(SecurityConfig.ConfigDir);
+                    File.AppendAllText(Path.Combine(SecurityConfig.ConfigDir, "log.txt"),
                         $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {message}{Environment.NewLine}");
                 }
             }

@@ -25,7 +25,7 @@ namespace NorsaVio
         public string? LicenseKey { get; set; }
         public DateTime? LicenseActivatedUtc { get; set; }
         public string? IntegrityHash { get; set; }
-        private static string ConfigDir =>
+        internal static string ConfigDir =>
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "NorsaVio");
 
         private static string ConfigPath =>

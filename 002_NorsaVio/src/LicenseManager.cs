@@ -28,7 +28,7 @@ public static class LicenseManager
     {
         try
         {
-            string[] parts = (key ?? "").Trim().Split('.');
+            string[] parts = key.Trim().Split('.');
             if (parts.Length != 2) return false;
 
             byte[] payloadBytes = Convert.FromBase64String(parts[0]);
