@@ -6,11 +6,12 @@ namespace Hardcodet.Wpf.TaskbarNotification
     {
         /// <summary>
         /// H.NotifyIcon shows an icon kept in application resources only after ForceCreate.
+        /// It is created without Efficiency Mode, since the dashboard is not a hidden app.
         /// </summary>
         protected override void OnInitialized(EventArgs e)
         {
             base.OnInitialized(e);
-            ForceCreate();
+            ForceCreate(false);
         }
     }
 }
