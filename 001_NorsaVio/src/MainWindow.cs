@@ -35,6 +35,7 @@ namespace NorsaVio
         private SecurityConfig _cfg;
         private DispatcherTimer? _watchdogTimer;
         private DispatcherTimer? _serviceHealthTimer;
+        private bool _watchdogDelayPending;
         /// <summary>
         /// MinValue makes the first blocked tool always raise an alert, because the gap from it far
         /// exceeds 10 seconds.
@@ -103,20 +104,23 @@ namespace NorsaVio
 
             RefreshServiceState(false);
 
-            // When the service is already running at construction, no watchdog timer is created at
-            // all. Later ticks of the health timer only stop or start a timer that exists.
+            // The watchdog timer always exists, so the health timer can start it when a service
+            // that was running at construction stops later.
+            _watchdogTimer = new DispatcherTimer
+            {
+                Interval = TimeSpan.FromSeconds(2)
+            };
+
+            _watchdogTimer.Tick += WatchdogTimer_Tick;
+
             if (_serviceRunning)
             {
                 EventLogger.Write("NorsaVio Service detected. UI watchdog disabled.");
             }
             else
             {
-                _watchdogTimer = new DispatcherTimer
-                {
-                    Interval = TimeSpan.FromSeconds(2)
-                };
-
-                _watchdogTimer.Tick += WatchdogTimer_Tick;
+                // Until it ticks, the health timer leaves the watchdog alone.
+                _watchdogDelayPending = true;
 
                 // This one-shot timer stops itself on its first tick, so the watchdog is
                 // considered only once, 30 seconds after start. It checks _serviceRunning again
@@ -129,6 +133,7 @@ namespace NorsaVio
                 startTimer.Tick += (_, __) =>
                 {
                     startTimer.Stop();
+                    _watchdogDelayPending = false;
 
                     if (!_serviceRunning)
                     {
@@ -218,6 +223,7 @@ namespace NorsaVio
                 // The fallback restarts only while protection is on. An unprotected PC with the
                 // service down keeps the watchdog idle.
                 if (_cfg.IsProtected &&
+                    !_watchdogDelayPending &&
                     _watchdogTimer != null &&
                     !_watchdogTimer.IsEnabled)
                 {
@@ -1310,7 +1316,9 @@ namespace NorsaVio
             object? sender,
             EventArgs e)
         {
-            RefreshServiceState(false);
+            // A change seen here is logged and drawn, as the health timer will not see it again.
+            if (RefreshServiceState(true))
+                RefreshUi();
 
             if (_serviceRunning)
             {

@@ -68,6 +68,17 @@ namespace NorsaVio
                     cfg.WriteConfig();
                 }
 
+                // A PIN stored the old, reversible way is hashed and written back.
+                if (cfg.HasPin() && !cfg.EncryptedPin!.StartsWith(PinHashPrefix))
+                {
+                    try
+                    {
+                        cfg.EncryptedPin = ProtectToBase64(UnprotectFromBase64(cfg.EncryptedPin));
+                        cfg.WriteConfig();
+                    }
+                    catch { }
+                }
+
                 return cfg;
             }
             catch
@@ -143,6 +154,10 @@ namespace NorsaVio
 
             try
             {
+                if (EncryptedPin.StartsWith(PinHashPrefix))
+                    return SecureEquals(ProtectToBase64(pin, Convert.FromBase64String(EncryptedPin.Split(':')[1])), EncryptedPin);
+
+                // A PIN stored before PINs were hashed is still read the old way.
                 var stored = UnprotectFromBase64(EncryptedPin);
                 return SecureEquals(stored, pin);
             }
@@ -246,18 +261,24 @@ namespace NorsaVio
             };
         }
 
-        private static string ProtectToBase64(string plaintext)
+        private const string PinHashPrefix = "pbkdf2:";
+
+        /// <summary>
+        /// Stores a salted PBKDF2 hash, so no account that reads the config file can turn it back
+        /// into the PIN. A new salt is drawn unless a stored one is given to check a PIN against.
+        /// </summary>
+        private static string ProtectToBase64(string plaintext, byte[]? salt = null)
         {
-            var bytes = Encoding.UTF8.GetBytes(plaintext);
-            // LocalMachine scope: any account on this machine can unprotect the value, but the
-            // blob cannot be unprotected on another machine.
-            var protectedBytes = ProtectedData.Protect(bytes, null, DataProtectionScope.LocalMachine);
-            return Convert.ToBase64String(protectedBytes);
+            salt ??= RandomNumberGenerator.GetBytes(16);
+            var hash = Rfc2898DeriveBytes.Pbkdf2(plaintext, salt, 100_000, HashAlgorithmName.SHA256, 32);
+            return PinHashPrefix + Convert.ToBase64String(salt) + ":" + Convert.ToBase64String(hash);
         }
 
         private static string UnprotectFromBase64(string base64)
         {
             var bytes = Convert.FromBase64String(base64);
+            // LocalMachine scope, as the PIN was once stored: any account on this machine can
+            // unprotect the value, which is why Load replaces it with a hash.
             var unprotected = ProtectedData.Unprotect(bytes, null, DataProtectionScope.LocalMachine);
             return Encoding.UTF8.GetString(unprotected);
         }

@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Xunit;
@@ -69,5 +70,25 @@ public class SecurityConfigTests : ConfigFolderTest
         Assert.False(cfg.TryChangePin("1234", "5678", out string error));
         Assert.Equal("No PIN is currently set.", error);
         Assert.False(cfg.VerifyPin("1234"));
+    }
+
+    [Fact]
+    public void PinIsStoredAsSaltedHashThatVerifiesAndChangesAfterSaveAndLoad()
+    {
+        SecurityConfig cfg = SecurityConfig.Load();
+        cfg.SetPinPlaintext("1234");
+        cfg.Save();
+
+        SecurityConfig loaded = SecurityConfig.Load();
+        string[] parts = loaded.EncryptedPin!.Split(':');
+        byte[] hash = Rfc2898DeriveBytes.Pbkdf2("1234", Convert.FromBase64String(parts[1]), 100_000, HashAlgorithmName.SHA256, 32);
+
+        Assert.Equal("pbkdf2", parts[0]);
+        Assert.Equal(Convert.ToBase64String(hash), parts[2]);
+        Assert.True(loaded.VerifyPin("1234"));
+        Assert.False(loaded.VerifyPin("4321"));
+        Assert.True(loaded.TryChangePin("1234", "5678", out _));
+        Assert.True(loaded.VerifyPin("5678"));
+        Assert.False(loaded.VerifyPin("1234"));
     }
 }
