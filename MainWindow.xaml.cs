@@ -15,9 +15,6 @@ using System.Windows.Threading;
 
 namespace NorsaVio
 {
-    // =========================================================
-    // MAIN WINDOW
-    // =========================================================
     [SupportedOSPlatform("windows")]
     public partial class MainWindow : Window
     {
@@ -977,12 +974,10 @@ namespace NorsaVio
             {
                 if (licensed)
                 {
-                    string when =
+                    TxtLicenseDetail.Text =
                         !_cfg.LicenseActivatedUtc.HasValue
                             ? "Valid product key detected."
                             : $"Activated {_cfg.LicenseActivatedUtc.Value.ToLocalTime():g}";
-
-                    TxtLicenseDetail.Text = when;
                 }
                 else
                 {

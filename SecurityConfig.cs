@@ -73,7 +73,7 @@ namespace NorsaVio
                 {
                     try
                     {
-                        cfg.EncryptedPin = ProtectToBase64(UnprotectFromBase64(cfg.EncryptedPin));
+                        cfg.EncryptedPin = HashPin(UnprotectFromBase64(cfg.EncryptedPin));
                         cfg.WriteConfig();
                     }
                     catch { }
@@ -144,7 +144,7 @@ namespace NorsaVio
         public void SetPinPlaintext(string pin)
         {
             if (HasPin()) throw new InvalidOperationException("PIN already set. Use TryChangePin().");
-            EncryptedPin = ProtectToBase64(pin);
+            EncryptedPin = HashPin(pin);
         }
 
         public bool VerifyPin(string pin)
@@ -155,7 +155,7 @@ namespace NorsaVio
             try
             {
                 if (EncryptedPin.StartsWith(PinHashPrefix))
-                    return SecureEquals(ProtectToBase64(pin, Convert.FromBase64String(EncryptedPin.Split(':')[1])), EncryptedPin);
+                    return SecureEquals(HashPin(pin, Convert.FromBase64String(EncryptedPin.Split(':')[1])), EncryptedPin);
 
                 // A PIN stored before PINs were hashed is still read the old way.
                 var stored = UnprotectFromBase64(EncryptedPin);
@@ -190,7 +190,7 @@ namespace NorsaVio
                 return false;
             }
 
-            EncryptedPin = ProtectToBase64(newPin);
+            EncryptedPin = HashPin(newPin);
             return true;
         }
 
@@ -267,7 +267,7 @@ namespace NorsaVio
         /// Stores a salted PBKDF2 hash, so no account that reads the config file can turn it back
         /// into the PIN. A new salt is drawn unless a stored one is given to check a PIN against.
         /// </summary>
-        private static string ProtectToBase64(string plaintext, byte[]? salt = null)
+        private static string HashPin(string plaintext, byte[]? salt = null)
         {
             salt ??= RandomNumberGenerator.GetBytes(16);
             var hash = Rfc2898DeriveBytes.Pbkdf2(plaintext, salt, 100_000, HashAlgorithmName.SHA256, 32);

@@ -96,7 +96,7 @@ namespace NorsaVio
                 : "OFF";
             TxtLicenseStatus.Text = licensed ? "Activated" : "Not activated";
             TxtPinStatus.Text = pinSet ? "Set" : "Not set";
-            TxtGuardianStatus.Text = guardianSet ? $"Saved" : "Missing";
+            TxtGuardianStatus.Text = guardianSet ? "Saved" : "Missing";
 
             var summary = new StringBuilder();
             if (serviceRunning)
